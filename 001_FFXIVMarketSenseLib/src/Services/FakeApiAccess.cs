@@ -1,0 +1,95 @@
+using FFXIVMarketSenseLib.Interfaces;
+using FFXIVMarketSenseLib.Models;
+using Microsoft.Extensions.Logging;
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.Threading.Tasks;
+
+namespace FFXIVMarketSenseLib.Services
+{
+    public class FakeApiAccess : IApiAccess
+    {
+        private ILogger _logger;
+
+        public FakeApiAccess(ILogger<FakeApiAccess> logger)
+        {
+            _logger = logger;
+        }
+
+        public bool Connected { get; private set; } = false;
+
+        /// <summary>
+        /// A new Uri is created on each read.
+        /// </summary>
+        public Uri WebsiteUri => new Uri("http://127.0.0.1");
+
+        public event EventHandler ConnectionStateChanged;
+
+        protected virtual void OnConnectionStateChanged(EventArgs args)
+        {
+            ConnectionStateChanged?.Invoke(this, args);
+        }
+
+        public Task<bool> SendData(ComplexMessage message)
+        {
+            // The builder is filled but never used; only the log calls have an effect.
+            var builder = new StringBuilder();
+            builder.AppendLine($"{message.Header.Server}, {message.Header.Epoch}, {message.Header.MessageType}: {Convert.ToString(message.Header.Data)}");
+            _logger.LogDebug($"{message.Header.Server}, {message.Header.MessageType}: {Convert.ToString(message.Header.Data)}");
+
+            foreach (var msg in message.Messages)
+            {
+                builder.AppendLine($"{msg.Server}, {msg.Epoch}, {msg.MessageType}: {Convert.ToString(msg.Data)}");
+                _logger.LogDebug($"{msg.Server}, {msg.MessageType}: {Convert.ToString(msg.Data)}");
+            }
+
+            return Task.FromResult(true);
+        }
+
+        public Task<bool> SendData(Message message)
+        {
+            var builder = new StringBuilder();
+            builder.AppendLine($"{message.Epoch}, {message.MessageType}: {Convert.ToString(message.Data)}");
+            _logger.LogDebug($"{message.MessageType}: {Convert.ToString(message.Data)}");
+
+            return Task.FromResult(true);
+        }
+
+        public Task SendMessageBundle(MessageBundle bundle)
+        {
+            var debug = JsonConvert.SerializeObject(bundle);
+            _logger.LogDebug(debug);
+
+            // Task.FromResult(true) serves as an already-completed Task.
+            return Task.FromResult(true);
+        }
+
+        public Task<CheckConnectionResponseModel> CheckConnection(Guid guid, int applicationVersion)
+        {
+            // Connects on the first check only, raising ConnectionStateChanged once; later checks
+            // keep it true.
+            if (!Connected)
+            {
+                Connected = true;
+                OnConnectionStateChanged(EventArgs.Empty);
+            }
+            _logger.LogDebug($"{applicationVersion}:{guid}");
+
+            return Task.FromResult(new CheckConnectionResponseModel
+            {
+                Response = "YAY",
+                StatusCode = 200,
+                Success = true
+            });
+        }
+
+        public Task<IDictionary<string, int>> GetMessageCodes()
+        {
+            // Message codes cannot be fetched offline; callers of this implementation get
+            // NotSupportedException.
+            throw new NotSupportedException();
+        }
+    }
+}

@@ -1,0 +1,7 @@
+using Microsoft.Extensions.Logging;
+using NetworkTrafficAnalyzer.TCP;
+using System.Reactive.Linq;
+
+namespace NetworkTrafficAnalyzer
+{
+}
