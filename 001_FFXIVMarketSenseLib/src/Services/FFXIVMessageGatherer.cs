@@ -372,7 +372,7 @@ namespace FFXIVMarketSenseLib.Services
             {
                 try
                 {
-                    if (a.ChangeType == ConnectionChangeType.Opened)
+                    if (a.ChangeType == ConnectionChangeType.ConnectionAdded)
                     {
                         // A reopened connection with the same description gets the new connection
                         // id as its session id.
@@ -381,7 +381,7 @@ namespace FFXIVMarketSenseLib.Services
                     }
                     else
                     {
-                        // Any change other than Opened is treated as a close. Retainer entries are
+                        // Any change other than ConnectionAdded is treated as a close. Retainer entries are
                         // not removed here, so a later connection with an equal description sees
                         // the old retainer.
                         ConnectionSessions.TryRemove(a.Connection, out var guid);
