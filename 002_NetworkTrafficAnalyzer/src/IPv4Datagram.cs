@@ -66,7 +66,7 @@ namespace NetworkTrafficAnalyzer
       int first = packet.FragmentOffset;
       int last = packet.FragmentOffset + (packet.TotalLength - packet.InternetHeaderLength);
 
-      if (last < first || last > packet.Payload.Length)
+      if (last < first || last - first > packet.Payload.Length)
       {
         return;
       }
@@ -82,7 +82,7 @@ namespace NetworkTrafficAnalyzer
             Array.Resize(ref buffer, last);
           }
 
-          Array.Copy(packet.Payload, first, buffer, first, last - first);
+          Array.Copy(packet.Payload, 0, buffer, first, last - first);
 
           int currentIndex = 0;
           if (first > hole.Start)

@@ -12,9 +12,9 @@ namespace NetworkTrafficAnalyzer
     public ushort Identification { get; }
 
     public byte Flags { get; }
-    public bool ReservedFlag1 => ((Flags & 1) > 0);
+    public bool ReservedFlag1 => ((Flags & 4) > 0);
     public bool DontFragment => ((Flags & 2) > 0);
-    public bool MoreFragments => ((Flags & 4) > 0);
+    public bool MoreFragments => ((Flags & 1) > 0);
 
     public ushort FragmentOffset { get; }
 
@@ -58,7 +58,7 @@ namespace NetworkTrafficAnalyzer
 
       ushort flagsOffset = SpanReaderUtils.NonPortableCastAsUInt16(packet, 6);
       Flags = (byte)(packet[6] >> 5);
-      FragmentOffset = (ushort)(IPAddress.NetworkToHostOrder(flagsOffset) << 3);
+      FragmentOffset = (ushort)((IPAddress.NetworkToHostOrder((short)flagsOffset) & 0x1FFF) * 8);
       TimeToLive = packet[8];
       Protocol = packet[9];
       HeaderChecksum = (ushort)IPAddress.NetworkToHostOrder(SpanReaderUtils.NonPortableCastAsInt16(packet, 10));

@@ -54,7 +54,7 @@ namespace NetworkTrafficAnalyzer
       {
         string direction = $"{packet.Protocol}:{new IPAddress(packet.SourceIPAddress)}->{new IPAddress(packet.DestinationIPAddress)}";
         IPv4Datagram datagram = packetReceiverFactory.ReceivePacket(packet);
-        if (datagram == null || datagram.GetCompletedPacket().Length > packet.Payload.Length)
+        if (datagram == null)
         {
           _logger.LogDebug($"Packet Fragment Received: {direction}: {packet.Payload.Length}");
         }
