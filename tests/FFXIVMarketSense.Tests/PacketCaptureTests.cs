@@ -24,7 +24,7 @@ namespace FFXIVMarketSense.Tests
         public void FragmentsComeOutAsOnePacketInEitherOrder(bool reversed)
         {
             var whole = Enumerable.Range(0, 2000).Select(i => (byte)i).ToArray();
-            var fragments = new[] { Datagrams.IPv4(17, 7, true, 0, whole[..1480]), Datagrams.IPv4(17, 7, false, 1480, whole[1480..]) };
+            var fragments = new[] { Wire.IPv4(17, 7, true, 0, whole[..1480]), Wire.IPv4(17, 7, false, 1480, whole[1480..]) };
             if (reversed)
             {
                 Array.Reverse(fragments);
@@ -38,7 +38,7 @@ namespace FFXIVMarketSense.Tests
                 {
                     source.Packets.OnNext(new IPv4Packet(fragment));
                 }
-                source.Packets.OnNext(new IPv4Packet(Datagrams.IPv4(6, 8, false, 0, new byte[] { 1, 2, 3 })));
+                source.Packets.OnNext(new IPv4Packet(Wire.IPv4(6, 8, false, 0, new byte[] { 1, 2, 3 })));
             }
 
             Assert.Equal(2, received.Count);
