@@ -67,13 +67,17 @@ namespace FFXIVMarketSenseLib.Services
         {
             // Each call hands out a new dependent disposable; the entry is removed only when every
             // registration of that delegate has been disposed.
-            return DefaultActions.GetOrAdd(action, (a) =>
+            var registrations = DefaultActions.GetOrAdd(action, (a) =>
             {
                 return new RefCountDisposable(Disposable.Create(() =>
                 {
                     DefaultActions.TryRemove(action, out _);
                 }));
-            }).GetDisposable();
+            });
+            var registration = registrations.GetDisposable();
+            // With the primary disposed, the last dependent disposed removes the entry.
+            registrations.Dispose();
+            return registration;
         }
 
         /// <summary>
