@@ -1,6 +1,6 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
-using System;
 using System.Net;
 using System.Reactive.Subjects;
 using FFXIVNetworkTrafficAnalyzer;
@@ -13,6 +13,24 @@ namespace FFXIVMarketSense.Tests
 {
     public class FFXIVNetworkLibraryTests
     {
+        [Fact]
+        public void ASegmentAndAKeepAliveAreReadWithTheirWholeBytesAsPayload()
+        {
+            var segment = Wire.Segment(101, 1111, 1, 2, 3);
+            var keepAlive = new byte[24];
+            BitConverter.TryWriteBytes(keepAlive.AsSpan(0), 24);
+            BitConverter.TryWriteBytes(keepAlive.AsSpan(14), (short)8);
+            BitConverter.TryWriteBytes(keepAlive.AsSpan(20), 2222);
+
+            var message = (FFXIVMessage)segment;
+            var keptAlive = (FFXIVMessage)keepAlive;
+
+            Assert.Equal((35, 101, 1111), (message.Length, message.MessageType, message.Timestamp));
+            Assert.Equal(segment, message.Payload.ToArray());
+            Assert.Equal((24, 8, 2222), (keptAlive.Length, keptAlive.MessageType, keptAlive.Timestamp));
+            Assert.Equal(keepAlive, keptAlive.Payload.ToArray());
+        }
+
         [Fact]
         public void SplitAndCompressedBundlesComeOutAsMessagesOnTheirConnection()
         {

@@ -1,9 +1,14 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.Extensions.Logging.Abstractions;
 using NetworkTrafficAnalyzer;
 using Xunit;
 
@@ -16,6 +21,68 @@ namespace FFXIVMarketSense.Tests
             public Subject<IPv4Packet> Packets { get; } = new Subject<IPv4Packet>();
             public IObservable<IPv4Packet> GetObservable(IPAddress address) => Packets;
             public IObservable<IPv4Packet> GetObservable(IPAddress address, Func<IPv4Packet, bool> predicate) => Packets.Where(predicate);
+        }
+
+        /// <summary>
+        /// Each socket returns the prepared datagrams one a Receive, then waits until disposed.
+        /// </summary>
+        private class PreparedSockets : ISocketProvider
+        {
+            private readonly byte[][] datagrams;
+            public PreparedSockets(params byte[][] datagrams) => this.datagrams = datagrams;
+            public ISocket GetSocket(IPAddress address) => new PreparedSocket(datagrams);
+
+            private class PreparedSocket : ISocket
+            {
+                private readonly BlockingCollection<byte[]> pending;
+                private readonly CancellationTokenSource closed = new CancellationTokenSource();
+                public PreparedSocket(byte[][] datagrams) => pending = new BlockingCollection<byte[]>(new ConcurrentQueue<byte[]>(datagrams));
+
+                public int Receive(byte[] buffer)
+                {
+                    try
+                    {
+                        var datagram = pending.Take(closed.Token);
+                        datagram.CopyTo(buffer, 0);
+                        return datagram.Length;
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        return 0;
+                    }
+                }
+
+                public int Receive(byte[] buffer, int offset, int size) => 0;
+                public void Dispose() => closed.Cancel();
+            }
+        }
+
+        [Fact]
+        public async Task CapturedDatagramsComeOutAsIPv4PacketsAndThePredicateFilters()
+        {
+            var tcp = Wire.IPv4(6, 1, false, 0, new byte[] { 1, 2 }, "10.0.0.1", "127.0.0.1");
+            var udp = Wire.IPv4(17, 2, false, 0, new byte[] { 3 });
+            IIPv4PacketObservableProvider Provider() => new IPAddressObservableProvider(new PreparedSockets(tcp, udp), NullLogger<IPAddressObservableProvider>.Instance);
+
+            var all = await Provider().GetObservable(IPAddress.Loopback).Take(2).ToList().Timeout(TimeSpan.FromSeconds(10));
+            var filtered = await Provider().GetObservable(IPAddress.Loopback, p => p.Protocol == 17).Take(1).Timeout(TimeSpan.FromSeconds(10));
+
+            Assert.Equal(new byte[] { 6, 17 }, all.Select(p => p.Protocol));
+            Assert.Equal(IPAddress.Parse("10.0.0.1"), new IPAddress(all[0].SourceIPAddress));
+            Assert.Equal(IPAddress.Loopback, new IPAddress(all[0].DestinationIPAddress));
+            Assert.Equal(new byte[] { 1, 2 }, all[0].Payload);
+            Assert.Equal(new byte[] { 3 }, filtered.Payload);
+        }
+
+        [Fact]
+        public void LocalAddressesAreSplitByFamily()
+        {
+            var v4 = NetworkUtils.GetLocalIPv4Addresses().ToList();
+            var v6 = NetworkUtils.GetLocalIPv6Addresses().ToList();
+
+            Assert.All(v4, a => Assert.Equal(AddressFamily.InterNetwork, a.AddressFamily));
+            Assert.All(v6, a => Assert.Equal(AddressFamily.InterNetworkV6, a.AddressFamily));
+            Assert.Equal(NetworkUtils.GetLocalIPAddresses().Count(), v4.Count + v6.Count);
         }
 
         [Theory]

@@ -4,12 +4,14 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
+using NetworkTrafficAnalyzer;
 
 namespace FFXIVMarketSense.Tests
 {
     /// <summary>
-    /// Builds bytes as they travel: IPv4 datagrams (20-byte header, no options), the game's
-    /// segments and its bundles (40-byte header and a body of segments, zlib-compressed or not).
+    /// Builds bytes as they travel: IPv4 datagrams (20-byte header, no options), TCP segments
+    /// (20-byte header), the game's segments and its bundles (40-byte header and a body of
+    /// segments, zlib-compressed or not).
     /// </summary>
     internal static class Wire
     {
@@ -28,6 +30,18 @@ namespace FFXIVMarketSense.Tests
             return bytes;
         }
     
+        public static byte[] Tcp(ushort source, ushort destination, uint sequence, TCPFlags flags, params byte[] data)
+        {
+            var bytes = new byte[20 + data.Length];
+            BinaryPrimitives.WriteUInt16BigEndian(bytes.AsSpan(0), source);
+            BinaryPrimitives.WriteUInt16BigEndian(bytes.AsSpan(2), destination);
+            BinaryPrimitives.WriteUInt32BigEndian(bytes.AsSpan(4), sequence);
+            bytes[12] = 0x50;
+            bytes[13] = (byte)flags;
+            data.CopyTo(bytes, 20);
+            return bytes;
+        }
+
         public static readonly byte[] Magic = { 0x52, 0x52, 0xA0, 0x41, 0xFF, 0x5D, 0x46, 0xE2, 0x7F, 0x2A, 0x64, 0x4D, 0x7B, 0x99, 0xC4, 0x75 };
 
         /// <summary>A segment with its length at 0, type at 18, timestamp at 24 and the data from 32.</summary>
