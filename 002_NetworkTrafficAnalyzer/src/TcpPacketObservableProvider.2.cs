@@ -1,7 +1,0 @@
-using Microsoft.Extensions.Logging;
-using NetworkTrafficAnalyzer.TCP;
-using System.Reactive.Linq;
-
-namespace NetworkTrafficAnalyzer
-{
-}
