@@ -166,6 +166,20 @@ namespace FFXIVMarketSense.Tests
         }
 
         [Fact]
+        public async Task ACharacterNameMessageWithNoNameAfterTheSessionFinishedStillSetsTheServerFromItsWorldId()
+        {
+            Handler();
+            connections.Changes.OnNext(new ProcessTcpConnectionChange(Guid.NewGuid(), connection, ConnectionChangeType.ConnectionRemoved));
+            var other = new TcpConnectionDescription(7, "ffxiv", IPAddress.Loopback, 50001, IPAddress.Loopback, 55000);
+            connections.Changes.OnNext(new ProcessTcpConnectionChange(Guid.NewGuid(), other, ConnectionChangeType.ConnectionAdded));
+
+            await Receive(CharacterName, 64, Short(36, 73));
+
+            Assert.Equal("Adamantoise", monitor.GetPlayerInfo(other).Server);
+            Assert.Empty(api.Bundles);
+        }
+
+        [Fact]
         public async Task TheServerIsTakenFromWorldIdAt62OnlyWhen74Holds4096()
         {
             Handler();

@@ -380,8 +380,8 @@ namespace FFXIVMarketSenseLib.Handlers
                 var sessionId = processInfoProvider.GetSessionId(arg1.ConnectionDescription);
                 messageBundles.TryGetValue(sessionId, out var MessageBundle);
                 // The session's character name is only filled in when it is still null, so a name
-                // that is already set is kept.
-                MessageBundle.CharacterName ??= newChar;
+                // that is already set is kept. A session with no bundle has none to fill or send.
+                MessageBundle?.CharacterName ??= newChar;
                 // The world id is a 16-bit value at offset 36 and is looked up through the world
                 // provider. An unknown id leaves the server unchanged.
                 var id = BitConverter.ToInt16(data, 36);
@@ -393,8 +393,11 @@ namespace FFXIVMarketSenseLib.Handlers
                 }
                 // The bundle is flushed and reset whenever the character name message passes the
                 // check above.
-                await SendMessageBundle(MessageBundle);
-                MessageBundle.Reset();
+                if (MessageBundle != null)
+                {
+                    await SendMessageBundle(MessageBundle);
+                    MessageBundle.Reset();
+                }
             }
         }
 

@@ -12,8 +12,8 @@ namespace FFXIVMarketSenseLib.Services
     /// </summary>
     public class FFXIVWorldProvider : IFFXIVWorldProvider
     {
-        IList<FFXIVWorld> Worlds;
-        IList<FFXIVDataCenter> DataCenters;
+        IList<FFXIVWorld> Worlds = new List<FFXIVWorld>();
+        IList<FFXIVDataCenter> DataCenters = new List<FFXIVDataCenter>();
 
         public FFXIVWorldProvider()
         {
