@@ -122,10 +122,18 @@ namespace NetworkTrafficAnalyzer
       catch (InvalidOperationException ex)
       {
         _logger.LogError(ex, ex.Message);
+        lock (locker)
+        {
+          observer.OnError(ex);
+        }
       }
       catch (Exception ex)
       {
         _logger.LogError(ex, ex.Message);
+        lock (locker)
+        {
+          observer.OnError(ex);
+        }
       }
       finally
       {

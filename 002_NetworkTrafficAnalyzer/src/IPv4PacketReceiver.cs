@@ -35,7 +35,7 @@ namespace NetworkTrafficAnalyzer
 
       cts.CancelAfter(TimeSpan.FromSeconds(30));
       
-      IPv4Datagram datagram = Packets.GetOrAdd(key, new IPv4Datagram(packet.Protocol, new IPAddress(packet.SourceIPAddress), new IPAddress(packet.DestinationIPAddress), cts.Token));  
+      IPv4Datagram datagram = Packets.GetOrAdd(key, k => new IPv4Datagram(packet.Protocol, new IPAddress(packet.SourceIPAddress), new IPAddress(packet.DestinationIPAddress), cts.Token));  
       datagram.AddFragment(packet);
 
       if(datagram.IsComplete())

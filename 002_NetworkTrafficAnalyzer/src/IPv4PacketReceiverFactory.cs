@@ -43,6 +43,7 @@ namespace NetworkTrafficAnalyzer
         .Subscribe(kvp =>
         {
           receivers.TryRemove(kvp.Key, out IPv4PacketReceiver value);
+          receiverAccessed.TryRemove(kvp.Key, out DateTime accessed);
         });
     }
 

@@ -32,13 +32,14 @@ namespace NetworkTrafficAnalyzer
 
         /// <summary>
         /// Observers are called one after another on the caller's thread while the lock is held. A
-        /// slow observer delays the rest and blocks subscribe and unsubscribe meanwhile.
+        /// slow observer delays the rest and blocks subscribe and unsubscribe meanwhile. A copy is
+        /// walked, so an observer may unsubscribe while it is called.
         /// </summary>
         protected void NotifyObserversOnNext(T data)
         {
             lock (Locker)
             {
-                foreach (var observer in observers)
+                foreach (var observer in observers.ToArray())
                 {
                     observer.OnNext(data);
                 }
@@ -51,7 +52,7 @@ namespace NetworkTrafficAnalyzer
             {
                 // Exceptions from observers are swallowed, so one failing observer cannot keep the
                 // others from completing.
-                Parallel.ForEach(observers, observer =>
+                Parallel.ForEach(observers.ToArray(), observer =>
                 {
                     try
                     {
@@ -67,7 +68,7 @@ namespace NetworkTrafficAnalyzer
         {
             lock (Locker)
             {
-                Parallel.ForEach(observers, observer =>
+                Parallel.ForEach(observers.ToArray(), observer =>
                 {
                     try
                     {

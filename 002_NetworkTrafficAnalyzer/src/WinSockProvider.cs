@@ -50,8 +50,14 @@ namespace NetworkTrafficAnalyzer
                     if (disposing)
                     {
                         // Shutdown runs before Close so that both directions are ended before the
-                        // handle is released.
-                        socket.Shutdown(SocketShutdown.Both);
+                        // handle is released. An unconnected raw socket refuses it, which is ignored.
+                        try
+                        {
+                            socket.Shutdown(SocketShutdown.Both);
+                        }
+                        catch (SocketException)
+                        {
+                        }
                         socket.Close();
                         socket.Dispose();
                     }

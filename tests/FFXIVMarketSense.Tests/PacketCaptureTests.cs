@@ -24,7 +24,8 @@ namespace FFXIVMarketSense.Tests
         }
 
         /// <summary>
-        /// Each socket returns the prepared datagrams one a Receive, then waits until disposed.
+        /// Each socket returns the prepared datagrams one a Receive, then waits until disposed. A
+        /// null in their place fails the Receive.
         /// </summary>
         private class PreparedSockets : ISocketProvider
         {
@@ -42,7 +43,7 @@ namespace FFXIVMarketSense.Tests
                 {
                     try
                     {
-                        var datagram = pending.Take(closed.Token);
+                        var datagram = pending.Take(closed.Token) ?? throw new SocketException((int)SocketError.ConnectionReset);
                         datagram.CopyTo(buffer, 0);
                         return datagram.Length;
                     }
@@ -58,7 +59,7 @@ namespace FFXIVMarketSense.Tests
         }
 
         [Fact]
-        public async Task CapturedDatagramsComeOutAsIPv4PacketsAndThePredicateFilters()
+        public async Task CapturedDatagramsComeOutAsIPv4PacketsThePredicateFiltersAndAFailedReceiveIsAnError()
         {
             var tcp = Wire.IPv4(6, 1, false, 0, new byte[] { 1, 2 }, "10.0.0.1", "127.0.0.1");
             var udp = Wire.IPv4(17, 2, false, 0, new byte[] { 3 });
@@ -72,6 +73,8 @@ namespace FFXIVMarketSense.Tests
             Assert.Equal(IPAddress.Loopback, new IPAddress(all[0].DestinationIPAddress));
             Assert.Equal(new byte[] { 1, 2 }, all[0].Payload);
             Assert.Equal(new byte[] { 3 }, filtered.Payload);
+            await Assert.ThrowsAsync<SocketException>(async () => await new IPAddressObservableProvider(new PreparedSockets(tcp, null), NullLogger<IPAddressObservableProvider>.Instance)
+                .GetObservable(IPAddress.Loopback).ToList().Timeout(TimeSpan.FromSeconds(10)));
         }
 
         [Fact]

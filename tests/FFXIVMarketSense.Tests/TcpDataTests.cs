@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Text;
 using Microsoft.Extensions.DependencyInjection;
@@ -34,14 +35,40 @@ namespace FFXIVMarketSense.Tests
                 Send(1002, TCPFlags.ACK, "c");
                 Send(1001, TCPFlags.ACK, "b");
                 Send(1001, TCPFlags.ACK, "b");
-                Send(1003, TCPFlags.FIN | TCPFlags.ACK, "");
-                Send(1003, TCPFlags.ACK, "");
+                Send(1003, TCPFlags.FIN | TCPFlags.ACK, "d");
+                Send(1004, TCPFlags.ACK, "");
                 Send(1003, TCPFlags.ACK, "x", protocol: 17);
                 Send(1003, TCPFlags.ACK, "y", destinationPort: 81);
             }
 
-            Assert.Equal(new[] { "a", "b", "c" }, received.Select(d => Encoding.ASCII.GetString(d.Payload)));
+            Assert.Equal(new[] { "a", "b", "c", "d" }, received.Select(d => Encoding.ASCII.GetString(d.Payload)));
             Assert.All(received, d => Assert.Equal("10.0.0.1:5000 -> 127.0.0.1:80", d.ConnectionDescription()));
+        }
+
+        private class HandedInTcpData : ITcpPacketObservableProvider
+        {
+            public Subject<TcpData> Data { get; } = new Subject<TcpData>();
+            public IObservable<TcpData> GetTcpObservable(IPAddress address, Func<IPv4Packet, bool> ipPredicate, Func<TCPHeader, IPAddress, IPAddress, bool> predicate) => Data;
+        }
+
+        [Fact]
+        public void AProcessStreamDropsDataOfAGoneConnectionAndLetsAnObserverLeaveInsideOnNext()
+        {
+            var data = new HandedInTcpData();
+            var connections = new HandedInConnectionChanges();
+            var provider = new ServiceCollection().AddLogging().AddProcessTcpObservableProvider().AddSingleton<ITcpPacketObservableProvider>(data)
+                .AddSingleton<IProcessTcpConnectionObservableProvider>(connections).BuildServiceProvider().GetRequiredService<IProcessTcpObservableProvider>();
+            var received = new List<ProcessTcpMessage<TcpData>>();
+            Exception error = null;
+
+            provider.GetProcessTcpObservable("game").Take(1).Subscribe(received.Add, e => error = e);
+            connections.Changes.OnNext(new ProcessTcpConnectionChange(Guid.NewGuid(), new TcpConnectionDescription(1, "game", IPAddress.Loopback, 80, IPAddress.Parse("10.0.0.1"), 5000), ConnectionChangeType.ConnectionAdded));
+            data.Data.OnNext(new TcpData(IPAddress.Parse("10.0.0.9"), 5000, IPAddress.Loopback, 80, new byte[] { 1 }));
+            data.Data.OnNext(new TcpData(IPAddress.Parse("10.0.0.1"), 5000, IPAddress.Loopback, 80, new byte[] { 2 }));
+
+            Assert.Null(error);
+            Assert.Equal(new byte[] { 2 }, received.Single().Message.Payload);
+            Assert.Equal(5000, received.Single().ConnectionDescription.RemotePort);
         }
 
         [Fact]

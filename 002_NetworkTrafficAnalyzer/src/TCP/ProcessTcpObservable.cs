@@ -64,7 +64,13 @@ namespace NetworkTrafficAnalyzer.TCP
                                 tenSecondTimerSubscription = tenSecondTimer.Subscribe(
                                         a =>
                                         {
-                                            StopListeners();
+                                            // A connection added while this waited for the lock
+                                            // keeps the listeners.
+                                            lock (lockingObject)
+                                            {
+                                                if (ProcessTcpConnections.Count == 0)
+                                                    StopListeners();
+                                            }
                                         },
                                         ex =>
                                         {
@@ -138,6 +144,7 @@ namespace NetworkTrafficAnalyzer.TCP
             // Reroute packets from listened program into processing queue
             Subscription[localAddress] = ipObserverProvider.GetTcpObservable(address, FilterIpPackets, FilterTcpPackets)
                                                               .Select(ConvertFromTcpData)
+                                                              .Where(m => m.ConnectionDescription != null)
                                                               .Subscribe(OnNextTcpPacketReceived, OnError, OnCompleted);
         }
 
@@ -159,8 +166,9 @@ namespace NetworkTrafficAnalyzer.TCP
                                                                             && t.LocalPort == d.DestinationPort);
             }
             // The source is compared with the local address. A match gives Outgoing; anything else
-            // gives Incoming.
-            var isIncoming = connection.LocalIPAddress.Equals(d.SourceIP);
+            // gives Incoming. Data of a connection removed since the filters passed has no
+            // connection and is dropped after this.
+            var isIncoming = connection?.LocalIPAddress.Equals(d.SourceIP) == true;
             var direction = isIncoming ? MessageDirection.Outgoing : MessageDirection.Incoming;
             return new ProcessTcpMessage<TcpData>(connection, direction, d);
         }
@@ -236,10 +244,13 @@ namespace NetworkTrafficAnalyzer.TCP
         /// </summary>
         protected override void Stop()
         {
-            StopListeners();
-            processConnectionSubscription?.Dispose();
-            processConnectionSubscription = null;
-            ProcessTcpConnections.Clear();
+            lock (lockingObject)
+            {
+                StopListeners();
+                processConnectionSubscription?.Dispose();
+                processConnectionSubscription = null;
+                ProcessTcpConnections.Clear();
+            }
             _logger.LogInformation("Stopped");
         }
 

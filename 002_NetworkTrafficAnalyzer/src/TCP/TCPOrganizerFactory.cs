@@ -75,7 +75,7 @@ namespace NetworkTrafficAnalyzer.TCP
 
                     // After 10 seconds with no new packets, the first buffered packet is taken as
                     // the new starting point.
-                    if (NextSequenceNumber == 0 || (timedOut && NextSequenceNumber != packet.Header.SequenceNumber) )
+                    if (NextSequenceNumber == 0 || (timedOut && packet == packets[0] && NextSequenceNumber != packet.Header.SequenceNumber) )
                     {
                         NextSequenceNumber = packet.Header.SequenceNumber;
                     }

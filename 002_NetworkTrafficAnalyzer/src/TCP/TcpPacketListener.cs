@@ -96,6 +96,9 @@ namespace NetworkTrafficAnalyzer.TCP
 
                 if (cachedMessage.Header.Flags.HasFlag(TCPFlags.FIN))
                 {
+                    // The closing segment may still carry the last data.
+                    if (cachedMessage.Payload.Length != 0)
+                        observer.OnNext(d);
                     RemoveReceiver(key, false);
                     _logger.LogInformation(LoggingEvents.TcpPacketReceived, "Connection Closed: " + d.ConnectionDescription());
                 }
