@@ -119,14 +119,6 @@ namespace NetworkTrafficAnalyzer
           observer.OnCompleted();
         }
       }
-      catch (InvalidOperationException ex)
-      {
-        _logger.LogError(ex, ex.Message);
-        lock (locker)
-        {
-          observer.OnError(ex);
-        }
-      }
       catch (Exception ex)
       {
         _logger.LogError(ex, ex.Message);
