@@ -10,7 +10,7 @@ out=$(mktemp -d)
 dotnet stubs/WebService/bin/Debug/net10.0/WebService.dll --urls http://127.0.0.1:5080 >"$out/web.log" 2>&1 &
 web=$!
 sleep 2
-dotnet 004_FFXIVMarketSense/src/bin/Debug/net10.0/FFXIVMarketSense.dll >"$out/program.log" 2>&1 &
+dotnet FFXIVMarketSense/bin/Debug/net10.0/FFXIVMarketSense.dll >"$out/program.log" 2>&1 &
 program=$!
 trap 'kill $program $web 2>/dev/null || true; wait' EXIT
 sleep 3
