@@ -61,7 +61,7 @@ namespace NetworkTrafficAnalyzer
 
           return () =>
           {
-            Observables.TryRemove(address.ToString(), out var remove_value);
+            Observables.TryRemove(address.ToString(), out _);
             cts.Cancel();
           };
         }));

@@ -29,7 +29,7 @@ namespace NetworkTrafficAnalyzer
       {
         if (Packets.TryGetValue(key, out var ipv4Datagram) && !ipv4Datagram.IsComplete())
         {
-          Packets.TryRemove(key, out var ipv4Datagram2);
+          Packets.TryRemove(key, out _);
         }
       });
 
@@ -40,7 +40,7 @@ namespace NetworkTrafficAnalyzer
 
       if(datagram.IsComplete())
       {
-        Packets.TryRemove(key, out var v);
+        Packets.TryRemove(key, out _);
         registration.Dispose();
         cts.Dispose();
 

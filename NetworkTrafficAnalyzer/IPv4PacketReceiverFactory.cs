@@ -36,14 +36,14 @@ namespace NetworkTrafficAnalyzer
       TimeSpan expirationTs = TimeSpan.FromSeconds(15);
       TimerObservable = Observable.Timer(expirationTs, expirationTs)
         .SelectMany(a => receiverAccessed.ToList())
-        .Where(t => DateTime.UtcNow - t.Value > TimeSpan.FromSeconds(15))
+        .Where(t => DateTime.UtcNow - t.Value > expirationTs)
         .Publish(); //this publishes the items on the same thread
 
       timer = TimerObservable
         .Subscribe(kvp =>
         {
-          receivers.TryRemove(kvp.Key, out IPv4PacketReceiver value);
-          receiverAccessed.TryRemove(kvp.Key, out DateTime accessed);
+          receivers.TryRemove(kvp.Key, out _);
+          receiverAccessed.TryRemove(kvp.Key, out _);
         });
     }
 

@@ -22,18 +22,18 @@ namespace NetworkTrafficAnalyzer
 
         public ImmutableArray<byte> Payload { get; }
 
-        public Packet(IPAddress sourceIP, IPAddress destinationIP, int protocol, ImmutableArray<byte> v)
+        public Packet(IPAddress sourceIP, IPAddress destinationIP, int protocol, ImmutableArray<byte> payload)
         {
             Source = sourceIP;
             Destination = destinationIP;
             Protocol = protocol;
-            Payload = v;
+            Payload = payload;
         }
         /// <summary>
         /// The byte[] is copied into an immutable array, so later writes to the caller's buffer
         /// never reach Payload.
         /// </summary>
-        public Packet(IPAddress sourceIP, IPAddress destinationIP, int protocol, byte[] v) : this(sourceIP, destinationIP, protocol, ImmutableArray.ToImmutableArray(v))
+        public Packet(IPAddress sourceIP, IPAddress destinationIP, int protocol, byte[] payload) : this(sourceIP, destinationIP, protocol, ImmutableArray.ToImmutableArray(payload))
         {
         }
     }

@@ -52,12 +52,12 @@ namespace NetworkTrafficAnalyzer
             //options are variable-length
             if (this.HeaderLength > 20)
             {
-                int optionLenth = this.HeaderLength - 20;
+                int optionLength = this.HeaderLength - 20;
                 // If the captured bytes are shorter than the declared header, Options keeps only
                 // the bytes present.
                 if (this.HeaderLength > packet.Length)
-                    optionLenth = packet.Length - 20;
-                Options = packet.Slice(20, optionLenth).ToArray();
+                    optionLength = packet.Length - 20;
+                Options = packet.Slice(20, optionLength).ToArray();
 
             }
             else

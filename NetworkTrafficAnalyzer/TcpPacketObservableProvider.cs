@@ -15,7 +15,7 @@ namespace NetworkTrafficAnalyzer
     {
         private readonly ILoggerFactory loggerFactory;
         private readonly IPacketObservableProvider packetProvider;
-        private readonly ConcurrentDictionary<string, IObservable<TcpData>> Observables3;
+        private readonly ConcurrentDictionary<string, IObservable<TcpData>> Observables;
 
         public TcpPacketObservableProvider(IPacketObservableProvider packetProvider) : this(new NullLoggerFactory(), packetProvider)
         {
@@ -24,7 +24,7 @@ namespace NetworkTrafficAnalyzer
         {
             this.loggerFactory = loggerFactory;
             this.packetProvider = packetProvider;
-            this.Observables3 = new ConcurrentDictionary<string, IObservable<TcpData>>();
+            this.Observables = new ConcurrentDictionary<string, IObservable<TcpData>>();
         }
 
         /// <summary>

@@ -20,7 +20,7 @@ namespace NetworkTrafficAnalyzer
 
             public WinSockWrapper(System.Net.IPAddress address)
             {
-                socket = address.NewRawSocket(); ;
+                socket = address.NewRawSocket();
             }
             public int Receive(Byte[] buffer)
             {

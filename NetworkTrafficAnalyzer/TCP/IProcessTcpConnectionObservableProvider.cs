@@ -9,7 +9,7 @@ using System.Reactive.Linq;
 namespace NetworkTrafficAnalyzer.TCP
 {
     /// <summary>
-    /// NoChange is never produced by ConnectionInternal; only Added and Removed are reported.
+    /// NoChange is never produced by ConnectionTracker; only Added and Removed are reported.
     /// </summary>
     public enum ConnectionChangeType
     {

@@ -20,22 +20,18 @@ namespace NetworkTrafficAnalyzer.TCP
             // Publish().RefCount() shares one polling timer among all subscribers, and it stops
             // when the last one unsubscribes.
             ConnectionDescriptions = Observable.Interval(TimeSpan.FromMilliseconds(connectionRefreshIntervalMs))
-                .Select(t =>
-                {
-                    var processTcpConnectionInfo = ProcessHelpers.GetProcessTcpAddress();
-                return processTcpConnectionInfo;
-                }).Publish().RefCount();
+                .Select(t => ProcessHelpers.GetProcessTcpAddress()).Publish().RefCount();
         }
 
         public IObservable<ProcessTcpConnectionChange> GetObservable(int processId)
         {
             return Observable.Create<ProcessTcpConnectionChange>(observer =>
             {
-                // Each subscription gets its own ConnInternal, so every subscriber sees its own
+                // Each subscription gets its own ConnectionTracker, so every subscriber sees its own
                 // Added events for connections that already exist when it joins.
-                var con = new ConnInternal(processId);
-                return ConnectionDescriptions.Select((System.Collections.Generic.IList<TcpConnectionDescription> tt) => tt.Where(t => processId == t.ProcessId))
-                                     .SelectMany(con.Act)
+                var tracker = new ConnectionTracker(processId);
+                return ConnectionDescriptions.Select(connections => connections.Where(t => processId == t.ProcessId))
+                                     .SelectMany(tracker.GetChanges)
                                      .Subscribe(observer)
                 ;
 
@@ -56,13 +52,13 @@ namespace NetworkTrafficAnalyzer.TCP
         {
             return Observable.Create<ProcessTcpConnectionChange>(observer =>
             {
-                var con = new ConnInternal(processNames);
+                var tracker = new ConnectionTracker(processNames);
                 // A name matches with or without an extension, case-insensitively, so "app" and
                 // "app.exe" both select a process named "app".
-                return ConnectionDescriptions.Select((System.Collections.Generic.IList<TcpConnectionDescription> tt) => tt.Where(t => processNames.Any(processName => string.Equals(t.ProcessName, processName, StringComparison.InvariantCultureIgnoreCase)
+                return ConnectionDescriptions.Select(connections => connections.Where(t => processNames.Any(processName => string.Equals(t.ProcessName, processName, StringComparison.InvariantCultureIgnoreCase)
                                                                                                                      || string.Equals(t.ProcessName, System.IO.Path.GetFileNameWithoutExtension(processName), StringComparison.InvariantCultureIgnoreCase)
                                                                                                       )))
-                                     .SelectMany(con.Act)
+                                     .SelectMany(tracker.GetChanges)
                                      .Subscribe(observer)
                 ;
             });
@@ -72,16 +68,16 @@ namespace NetworkTrafficAnalyzer.TCP
         /// Keeps the connections seen on the previous poll and gives each one a Guid that stays the
         /// same until it is reported removed.
         /// </summary>
-        class ConnInternal
+        class ConnectionTracker
         {
             private Dictionary<TcpConnectionDescription, Guid> ProcessConnections;
 
-            public ConnInternal(int processId)
+            public ConnectionTracker(int processId)
             {
                 ProcessConnections = new Dictionary<TcpConnectionDescription, Guid>();
             }
 
-            public ConnInternal(IReadOnlyCollection<string> processNames)
+            public ConnectionTracker(IReadOnlyCollection<string> processNames)
             {
                 ProcessConnections = new Dictionary<TcpConnectionDescription, Guid>();
             }
@@ -90,17 +86,17 @@ namespace NetworkTrafficAnalyzer.TCP
             /// Removals are emitted before additions. A connection that drops out of one poll and
             /// returns in a later one is reported as removed and then added with a new Guid.
             /// </summary>
-            public List<ProcessTcpConnectionChange> Act(IEnumerable<TcpConnectionDescription> tcp)
+            public List<ProcessTcpConnectionChange> GetChanges(IEnumerable<TcpConnectionDescription> connections)
             {
-                var ret = new List<ProcessTcpConnectionChange>();
+                var changes = new List<ProcessTcpConnectionChange>();
                 // ToList copies the entries so that removing from the dictionary inside the loop
                 // does not break the enumeration.
                 foreach (var processConnection in ProcessConnections.ToList())
                 {
-                    if (!tcp.Contains(processConnection.Key))
+                    if (!connections.Contains(processConnection.Key))
                     {
                         ProcessConnections.Remove(processConnection.Key);
-                        ret.Add(new ProcessTcpConnectionChange(
+                        changes.Add(new ProcessTcpConnectionChange(
                             processConnection.Value,
                             processConnection.Key,
                             ConnectionChangeType.ConnectionRemoved));
@@ -108,17 +104,17 @@ namespace NetworkTrafficAnalyzer.TCP
                     }
                 }
 
-                foreach (var tt in tcp)
+                foreach (var connection in connections)
                 {
-                    if (!ProcessConnections.ContainsKey(tt))
+                    if (!ProcessConnections.ContainsKey(connection))
                     {
                         var guid = Guid.NewGuid();
-                        ProcessConnections.Add(tt, guid);
-                        ret.Add(new ProcessTcpConnectionChange(guid,
-                            tt, ConnectionChangeType.ConnectionAdded));
+                        ProcessConnections.Add(connection, guid);
+                        changes.Add(new ProcessTcpConnectionChange(guid,
+                            connection, ConnectionChangeType.ConnectionAdded));
                     }
                 }
-                return ret;
+                return changes;
 
 
             }

@@ -17,26 +17,26 @@ namespace NetworkTrafficAnalyzer.TCP
     {
         private HashSet<TcpConnectionDescription> ProcessTcpConnections;
         private ILogger _logger;
-        private IDisposable tenSecondTimerSubscription;
+        private IDisposable stopDelaySubscription;
         private IDisposable processConnectionSubscription;
         private readonly object lockingObject = new object();
         /// <summary>
-        /// Despite the name, this fires once after 200 ms. It delays stopping the capture after the
+        /// Fires once after 200 ms. It delays stopping the capture after the
         /// last connection closes, so a quick reconnect can cancel the stop.
         /// </summary>
-        private IObservable<long> tenSecondTimer = Observable.Timer(TimeSpan.FromMilliseconds(200));
-        private ITcpPacketObservableProvider ipObserverProvider;
+        private IObservable<long> stopDelayTimer = Observable.Timer(TimeSpan.FromMilliseconds(200));
+        private ITcpPacketObservableProvider tcpObserverProvider;
         private readonly Dictionary<string, IDisposable> Subscription;
         private IProcessTcpConnectionObservableProvider tcpConnectionObservableProvider;
 
         public HashSet<string> ProcessNames { get; }
 
-        public ProcessTcpObservable(string[] processNames, ILogger<ProcessTcpObservable> logger, ITcpPacketObservableProvider tcpOpbserverProvider,  IProcessTcpConnectionObservableProvider tcpConnectionObservableProvider)
+        public ProcessTcpObservable(string[] processNames, ILogger<ProcessTcpObservable> logger, ITcpPacketObservableProvider tcpObserverProvider,  IProcessTcpConnectionObservableProvider tcpConnectionObservableProvider)
         {
             _logger = logger;
             ProcessNames = new HashSet<string>(processNames);
 
-            ipObserverProvider = tcpOpbserverProvider;
+            this.tcpObserverProvider = tcpObserverProvider;
 
             Subscription = new Dictionary<string, IDisposable>();
 
@@ -61,7 +61,7 @@ namespace NetworkTrafficAnalyzer.TCP
                             {
                                 // The pending stop is stored so that a following ConnectionAdded
                                 // can dispose it and keep the listeners running.
-                                tenSecondTimerSubscription = tenSecondTimer.Subscribe(
+                                stopDelaySubscription = stopDelayTimer.Subscribe(
                                         a =>
                                         {
                                             // A connection added while this waited for the lock
@@ -80,8 +80,8 @@ namespace NetworkTrafficAnalyzer.TCP
                         break;
                     case ConnectionChangeType.ConnectionAdded:
                         // Any pending stop is cancelled before a listener is reused or started.
-                        tenSecondTimerSubscription?.Dispose();
-                        tenSecondTimerSubscription = null;
+                        stopDelaySubscription?.Dispose();
+                        stopDelaySubscription = null;
                         if (!Subscription.ContainsKey(change.Connection.LocalIPAddress.ToString()))
                         {
                             StartListeners(change.Connection.LocalIPAddress);
@@ -142,7 +142,7 @@ namespace NetworkTrafficAnalyzer.TCP
 
 
             // Reroute packets from listened program into processing queue
-            Subscription[localAddress] = ipObserverProvider.GetTcpObservable(address, FilterIpPackets, FilterTcpPackets)
+            Subscription[localAddress] = tcpObserverProvider.GetTcpObservable(address, FilterIpPackets, FilterTcpPackets)
                                                               .Select(ConvertFromTcpData)
                                                               .Where(m => m.ConnectionDescription != null)
                                                               .Subscribe(OnNextTcpPacketReceived, OnError, OnCompleted);
@@ -168,8 +168,8 @@ namespace NetworkTrafficAnalyzer.TCP
             // The source is compared with the local address. A match gives Outgoing; anything else
             // gives Incoming. Data of a connection removed since the filters passed has no
             // connection and is dropped after this.
-            var isIncoming = connection?.LocalIPAddress.Equals(d.SourceIP) == true;
-            var direction = isIncoming ? MessageDirection.Outgoing : MessageDirection.Incoming;
+            var isOutgoing = connection?.LocalIPAddress.Equals(d.SourceIP) == true;
+            var direction = isOutgoing ? MessageDirection.Outgoing : MessageDirection.Incoming;
             return new ProcessTcpMessage<TcpData>(connection, direction, d);
         }
 

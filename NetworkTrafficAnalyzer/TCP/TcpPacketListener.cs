@@ -52,8 +52,7 @@ namespace NetworkTrafficAnalyzer.TCP
         {
             if (stale)
             {
-                TCPOrganizerFactory.TCPOrganizer tcpOrganizer;
-                Received.TryRemove(key, out tcpOrganizer);
+                Received.TryRemove(key, out _);
             }
         }
 
@@ -67,29 +66,29 @@ namespace NetworkTrafficAnalyzer.TCP
                 return;
 
             byte[] headerData = p.Payload.ToBuilder().ToArray();
-            TCPHeader destinationTcpHeader = new TCPHeader(headerData);
-            if(TcpPredicate != null && !TcpPredicate(destinationTcpHeader, p.Source, p.Destination) )
+            TCPHeader tcpHeader = new TCPHeader(headerData);
+            if(TcpPredicate != null && !TcpPredicate(tcpHeader, p.Source, p.Destination) )
                 return;
 
-            int messageSize = p.Payload.Length - destinationTcpHeader.HeaderLength;
+            int messageSize = p.Payload.Length - tcpHeader.HeaderLength;
             // Packets whose header length goes past the payload are dropped. For a 40-byte payload
             // with a 20-byte header, 20 bytes of data remain.
-            if (messageSize < 0 || destinationTcpHeader.HeaderLength + messageSize > headerData.Length)
+            if (messageSize < 0 || tcpHeader.HeaderLength + messageSize > headerData.Length)
                 return;
 
             // The key includes direction, so each side of a connection is reordered on its own.
-            string key = $"{p.Source}:{destinationTcpHeader.SourcePort}->{p.Destination}:{destinationTcpHeader.DestinationPort}";
+            string key = $"{p.Source}:{tcpHeader.SourcePort}->{p.Destination}:{tcpHeader.DestinationPort}";
 
             // GetOrAdd is given a ready-made organizer, so a new one is created on every packet
             // even when the key already exists.
             TCPOrganizerFactory.TCPOrganizer organizer = Received.GetOrAdd(key, _organizerFactory.GetOrganizer());
 
-            byte[] destinationPacketData = new byte[messageSize];
-            Array.Copy(headerData, destinationTcpHeader.HeaderLength, destinationPacketData, 0, messageSize);
+            byte[] packetData = new byte[messageSize];
+            Array.Copy(headerData, tcpHeader.HeaderLength, packetData, 0, messageSize);
             if (organizer == null)
                 return;
 
-            organizer.Add(new TCPPacket(destinationTcpHeader, destinationPacketData));
+            organizer.Add(new TCPPacket(tcpHeader, packetData));
             foreach (var cachedMessage in organizer.GetPackets().ToList())
             {
                 TcpData d = new TcpData(p.Source, cachedMessage.Header.SourcePort, p.Destination, cachedMessage.Header.DestinationPort, cachedMessage.Payload);
