@@ -228,13 +228,13 @@ namespace FFXIVMarketSenseLib.Handlers
             }
         }
 
-        private async Task HandleRetainerName(ProcessTcpMessage<FFXIVMessage> arg1, int arg2)
+        private async Task HandleRetainerName(ProcessTcpMessage<FFXIVMessage> processMessage, int messageType)
         {
             // The retainer name is read from offset 53 up to the first zero byte. It is recorded
             // before the message is bundled, so later uploads carry this retainer.
-            var retainerName = Encoding.UTF8.GetString(arg1.Message.Payload.Skip(53).TakeWhile(t => t != 0).ToArray());
-            processInfoProvider.SetLastRetainer(arg1.ConnectionDescription, retainerName);
-            await StoreInMessageBundle(arg1, arg2);
+            var retainerName = Encoding.UTF8.GetString(processMessage.Message.Payload.Skip(53).TakeWhile(t => t != 0).ToArray());
+            processInfoProvider.SetLastRetainer(processMessage.ConnectionDescription, retainerName);
+            await StoreInMessageBundle(processMessage, messageType);
         }
 
         private async Task HandlePart1CompositeMessage(ProcessTcpMessage<FFXIVMessage> processMessage, int messageType)
@@ -258,9 +258,9 @@ namespace FFXIVMarketSenseLib.Handlers
             }
         }
 
-        private async Task StoreInMessageBundle(ProcessTcpMessage<FFXIVMessage> arg1, int arg2)
+        private async Task StoreInMessageBundle(ProcessTcpMessage<FFXIVMessage> processMessage, int messageType)
         {
-            var sessionId = processInfoProvider.GetSessionId(arg1.ConnectionDescription);
+            var sessionId = processInfoProvider.GetSessionId(processMessage.ConnectionDescription);
             // Messages from a connection with no bundle are dropped. Bundles are created when a
             // session starts or a server is detected.
             if (!messageBundles.TryGetValue(sessionId, out var messageBundle) || messageBundle == null)
@@ -270,9 +270,9 @@ namespace FFXIVMarketSenseLib.Handlers
 
             // Every routed message is stored, trigger or not, so the trigger message itself is
             // part of the bundle it sends.
-            messageBundle.Add(arg1);
+            messageBundle.Add(processMessage);
 
-            if (SendTriggers.Contains(arg2))
+            if (SendTriggers.Contains(messageType))
             {
                 var options = MessageCodes;
                 var inventoryTrigger1 = options.InventoryTrigger1MessageType;
@@ -282,7 +282,7 @@ namespace FFXIVMarketSenseLib.Handlers
                 // The bundle is sent on trigger 1, or on trigger 2 when a retainer name message is
                 // already in the bundle, so inventory only goes out after a retainer has been
                 // identified.
-                if (arg2 == inventoryTrigger1 || (arg2 == inventoryTrigger2 && messageBundle.Messages.Any(t => t.MessageType == retainerNameMessageType)))
+                if (messageType == inventoryTrigger1 || (messageType == inventoryTrigger2 && messageBundle.Messages.Any(t => t.MessageType == retainerNameMessageType)))
                 {
                     await SendMessageBundle(messageBundle);
                 }
@@ -292,7 +292,7 @@ namespace FFXIVMarketSenseLib.Handlers
                 // later trigger.
                 if (!string.IsNullOrEmpty(messageBundle.CharacterName))
                 {
-                    if (arg2 == inventoryTrigger1 || (arg2 == inventoryTrigger2 && messageBundle.Messages.Any(t => t.MessageType == retainerNameMessageType)))
+                    if (messageType == inventoryTrigger1 || (messageType == inventoryTrigger2 && messageBundle.Messages.Any(t => t.MessageType == retainerNameMessageType)))
                     {
                         messageBundle.Reset();
                     }
@@ -313,13 +313,13 @@ namespace FFXIVMarketSenseLib.Handlers
             }
         }
 
-        private async Task HandleContainerMessage(ProcessTcpMessage<FFXIVMessage> arg1, int arg2)
+        private async Task HandleContainerMessage(ProcessTcpMessage<FFXIVMessage> processMessage, int messageType)
         {
             // Only 48-byte payloads are read: 32 bytes are skipped, then four ints follow, and the
             // third one is the container type.
-            if (arg1.Message.Payload.Length == 48)
+            if (processMessage.Message.Payload.Length == 48)
             {
-                using var reader = new BinaryReader(new MemoryStream(arg1.Message.Payload.Skip(32).ToArray()));
+                using var reader = new BinaryReader(new MemoryStream(processMessage.Message.Payload.Skip(32).ToArray()));
                 //other side containers - inventory
                 _ = reader.ReadInt32();
                 _ = reader.ReadInt32();
@@ -339,34 +339,34 @@ namespace FFXIVMarketSenseLib.Handlers
                     return;
                 }
 
-                await StoreInMessageBundle(arg1, arg2);
+                await StoreInMessageBundle(processMessage, messageType);
             }
         }
 
-        private Task ChangeServer(ProcessTcpMessage<FFXIVMessage> arg1, int arg2)
+        private Task ChangeServer(ProcessTcpMessage<FFXIVMessage> processMessage, int messageType)
         {
             // The server name starts at offset 64, so at least 65 bytes are needed for one
             // character.
-            if (arg1.Message.Payload.Length < 65)
+            if (processMessage.Message.Payload.Length < 65)
             {
                 return Task.CompletedTask;
             }
 
-            var serverData = arg1.Message.Payload.Skip(64).TakeWhile(t => t != 0).ToArray();
-            var data = Encoding.UTF8.GetString(serverData);
-            _monitor.SetServer(arg1.ConnectionDescription, Encoding.UTF8.GetString(serverData));
+            var serverData = processMessage.Message.Payload.Skip(64).TakeWhile(t => t != 0).ToArray();
+            var serverName = Encoding.UTF8.GetString(serverData);
+            _monitor.SetServer(processMessage.ConnectionDescription, serverName);
 
             return Task.CompletedTask;
         }
 
-        private async Task ChangeCharacterName(ProcessTcpMessage<FFXIVMessage> arg1, int arg2)
+        private async Task ChangeCharacterName(ProcessTcpMessage<FFXIVMessage> processMessage, int messageType)
         {
-            if (arg1.Message.Payload.Length < MessageCodes.CharacterNameStartIndex)
+            if (processMessage.Message.Payload.Length < MessageCodes.CharacterNameStartIndex)
             {
                 return;
             }
 
-            var data = arg1.Message.Payload.ToArray();
+            var data = processMessage.Message.Payload.ToArray();
             // The name is only taken when the ints at offsets 4 and 8 are equal.
             var num = BitConverter.ToInt32(data, 4);
             var num2 = BitConverter.ToInt32(data, 8);
@@ -375,13 +375,13 @@ namespace FFXIVMarketSenseLib.Handlers
             {
                 var nameData = data.Skip(MessageCodes.CharacterNameStartIndex).TakeWhile(t => t != 0).ToArray();
                 var newChar = Encoding.UTF8.GetString(nameData);
-                _monitor.SetCharacterName(arg1.ConnectionDescription, newChar);
+                _monitor.SetCharacterName(processMessage.ConnectionDescription, newChar);
 
-                var sessionId = processInfoProvider.GetSessionId(arg1.ConnectionDescription);
-                messageBundles.TryGetValue(sessionId, out var MessageBundle);
+                var sessionId = processInfoProvider.GetSessionId(processMessage.ConnectionDescription);
+                messageBundles.TryGetValue(sessionId, out var messageBundle);
                 // The session's character name is only filled in when it is still null, so a name
                 // that is already set is kept. A session with no bundle has none to fill or send.
-                MessageBundle?.CharacterName ??= newChar;
+                messageBundle?.CharacterName ??= newChar;
                 // The world id is a 16-bit value at offset 36 and is looked up through the world
                 // provider. An unknown id leaves the server unchanged.
                 var id = BitConverter.ToInt16(data, 36);
@@ -389,26 +389,26 @@ namespace FFXIVMarketSenseLib.Handlers
                 var world = worldProvider.GetWorldById(id);
                 if (world != null)
                 {
-                    processInfoProvider.SetServer(arg1.ConnectionDescription, world.Name);
+                    processInfoProvider.SetServer(processMessage.ConnectionDescription, world.Name);
                 }
                 // The bundle is flushed and reset whenever the character name message passes the
                 // check above.
-                if (MessageBundle != null)
+                if (messageBundle != null)
                 {
-                    await SendMessageBundle(MessageBundle);
-                    MessageBundle.Reset();
+                    await SendMessageBundle(messageBundle);
+                    messageBundle.Reset();
                 }
             }
         }
 
-        private Task ChangeServer2(ProcessTcpMessage<FFXIVMessage> arg1, int arg2)
+        private Task ChangeServerAndCharacterName(ProcessTcpMessage<FFXIVMessage> processMessage, int messageType)
         {
-            if (arg1.Message.Payload.Length < 76)
+            if (processMessage.Message.Payload.Length < 76)
             {
                 return Task.CompletedTask;
             }
 
-            var data = arg1.Message.Payload.ToArray();
+            var data = processMessage.Message.Payload.ToArray();
             var ver = BitConverter.ToInt16(data, 74);
 
             // The rest of this message is only read when the 16-bit value at offset 74 is 4096.
@@ -421,14 +421,14 @@ namespace FFXIVMarketSenseLib.Handlers
             var world = worldProvider.GetWorldById(id);
             if (world != null)
             {
-                processInfoProvider.SetServer(arg1.ConnectionDescription, world.Name);
+                processInfoProvider.SetServer(processMessage.ConnectionDescription, world.Name);
             }
             // The character name is read from offset 108 up to the first zero byte. If there is no
             // zero byte, it runs to the end of the payload.
             var nameData = data.Skip(108).TakeWhile(t => t != 0).ToArray();
             var newChar = Encoding.UTF8.GetString(nameData);
 
-            processInfoProvider.SetCharacterName(arg1.ConnectionDescription, newChar);
+            processInfoProvider.SetCharacterName(processMessage.ConnectionDescription, newChar);
 
             return Task.CompletedTask;
         }
@@ -460,7 +460,7 @@ namespace FFXIVMarketSenseLib.Handlers
                 (options.MessageTypeRetainerForSaleItems, StoreInMessageBundle),
                 (options.MessageTypeAreaChangeTrigger, StoreInMessageBundle),
                 (options.MessageTypeChangeAreasServer, ChangeServer),
-                (options.ServerDetectedAndInventorySendTriggerMessageType, ChangeServer2),
+                (options.ServerDetectedAndInventorySendTriggerMessageType, ChangeServerAndCharacterName),
                 (options.MessageTypeChangeAreasCharacterName, ChangeCharacterName),
                 (options.MessageTypeSaleNotification, SendMessageWithServerAndCharName),
                 (options.MessageTypeDesynthResult, SendDesynthMessage),

@@ -247,7 +247,7 @@ namespace FFXIVMarketSenseLib.Services
 
             // Any line with a second colon, no colon, or a non-integer code rejects the whole file
             // rather than skipping that line.
-            if (messages.Any(a => a.Length != 2 || !int.TryParse(a[1].Trim(), out int messageCode)))
+            if (messages.Any(a => a.Length != 2 || !int.TryParse(a[1].Trim(), out _)))
             {
                 throw new ArgumentException("Received unexpected message codes");
             }

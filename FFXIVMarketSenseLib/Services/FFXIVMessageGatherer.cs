@@ -84,18 +84,18 @@ namespace FFXIVMarketSenseLib.Services
         /// Queues one work item per registered handler, so handlers run off the subscription thread
         /// and in no fixed order relative to each other.
         /// </summary>
-        void HandleMessage(ProcessTcpMessage<FFXIVMessage> ProcessTcpMessage)
+        void HandleMessage(ProcessTcpMessage<FFXIVMessage> processMessage)
         {
             int messageType = -1;
             try
             {
                 // Read once and captured, so every queued handler sees the same message type.
-                messageType = ProcessTcpMessage.Message.MessageType;
+                messageType = processMessage.Message.MessageType;
                 foreach (var actionPair in DefaultActions)
                 {
                     if (actionPair.Key != null)
                     {
-                        MessageQueue.QueueBackgroundWorkItem(token => actionPair.Key?.Invoke(ProcessTcpMessage, messageType));
+                        MessageQueue.QueueBackgroundWorkItem(token => actionPair.Key?.Invoke(processMessage, messageType));
                     }
                 }
             }
@@ -169,9 +169,7 @@ namespace FFXIVMarketSenseLib.Services
         {
             // Needs a prior Start; once stopped the provider is null. An unknown connection yields
             // Guid.Empty.
-            var call = PlayerInfoSubscription.GetSessionId(description);
-
-            return call;
+            return PlayerInfoSubscription.GetSessionId(description);
         }
 
         /// <summary>
@@ -179,10 +177,9 @@ namespace FFXIVMarketSenseLib.Services
         /// </summary>
         public PlayerInfo GetPlayerInfo(TcpConnectionDescription connection)
         {
-            var uid = PlayerInfoSubscription.GetCharacterName(connection);
+            var character = PlayerInfoSubscription.GetCharacterName(connection);
             var server = PlayerInfoSubscription.GetServerName(connection);
-            var result = new PlayerInfo(uid, server);
-            return result;
+            return new PlayerInfo(character, server);
         }
 
         /// <summary>
@@ -299,7 +296,7 @@ namespace FFXIVMarketSenseLib.Services
         private class ProcessInfoProvider : IDisposable
         {
             private readonly IProcessTcpConnectionObservableProvider connectionProvider;
-            private readonly IDisposable subscription1;
+            private readonly IDisposable subscription;
             private readonly Action<SessionEventArgs> sessionStarted;
             private readonly Action<SessionEventArgs> sessionStopped;
             readonly ConcurrentDictionary<TcpConnectionDescription, string> playerNames = new();
@@ -351,8 +348,7 @@ namespace FFXIVMarketSenseLib.Services
                 this.sessionStopped = sessionStopped;
                 this.connectionProvider = connectionProvider;
                 // Only connections owned by these two executable names are observed.
-                var disposables = connectionProvider.GetObservable("ffxiv_dx11.exe", "ffxiv.exe").Subscribe(Observe);
-                this.subscription1 = disposables;
+                subscription = connectionProvider.GetObservable("ffxiv_dx11.exe", "ffxiv.exe").Subscribe(Observe);
             }
 
             /// <summary>
@@ -372,26 +368,26 @@ namespace FFXIVMarketSenseLib.Services
                 return server;
             }
 
-            private void Observe(ProcessTcpConnectionChange a)
+            private void Observe(ProcessTcpConnectionChange change)
             {
                 try
                 {
-                    if (a.ChangeType == ConnectionChangeType.ConnectionAdded)
+                    if (change.ChangeType == ConnectionChangeType.ConnectionAdded)
                     {
                         // A reopened connection with the same description gets the new connection
                         // id as its session id.
-                        var session = ConnectionSessions.AddOrUpdate(a.Connection, c => a.ConnectionId, (c, b) => a.ConnectionId);
-                        sessionStarted?.Invoke(new SessionEventArgs { SessionId = session, ProcessId = a.Connection.ProcessId });
+                        var session = ConnectionSessions.AddOrUpdate(change.Connection, c => change.ConnectionId, (c, b) => change.ConnectionId);
+                        sessionStarted?.Invoke(new SessionEventArgs { SessionId = session, ProcessId = change.Connection.ProcessId });
                     }
                     else
                     {
                         // Any change other than ConnectionAdded is treated as a close. Retainer entries are
                         // not removed here, so a later connection with an equal description sees
                         // the old retainer.
-                        ConnectionSessions.TryRemove(a.Connection, out var guid);
-                        playerNames.TryRemove(a.Connection, out var player);
-                        serverNames.TryRemove(a.Connection, out var server);
-                        sessionStopped?.Invoke(new SessionEventArgs { SessionId = guid, ProcessId = a.Connection.ProcessId, PlayerInfo = new PlayerInfo(player, server) });
+                        ConnectionSessions.TryRemove(change.Connection, out var guid);
+                        playerNames.TryRemove(change.Connection, out var player);
+                        serverNames.TryRemove(change.Connection, out var server);
+                        sessionStopped?.Invoke(new SessionEventArgs { SessionId = guid, ProcessId = change.Connection.ProcessId, PlayerInfo = new PlayerInfo(player, server) });
                     }
                 }
                 catch { }
@@ -407,7 +403,7 @@ namespace FFXIVMarketSenseLib.Services
             {
                 try
                 {
-                    subscription1?.Dispose();
+                    subscription?.Dispose();
                 }
                 catch { }
             }

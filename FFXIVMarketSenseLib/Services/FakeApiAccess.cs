@@ -4,7 +4,6 @@ using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
-using System.Text;
 using System.Threading.Tasks;
 
 namespace FFXIVMarketSenseLib.Services
@@ -34,15 +33,11 @@ namespace FFXIVMarketSenseLib.Services
 
         public Task<bool> SendData(ComplexMessage message)
         {
-            // The builder is filled but never used; only the log calls have an effect.
-            var builder = new StringBuilder();
-            builder.AppendLine($"{message.Header.Server}, {message.Header.Epoch}, {message.Header.MessageType}: {Convert.ToString(message.Header.Data)}");
-            _logger.LogDebug($"{message.Header.Server}, {message.Header.MessageType}: {Convert.ToString(message.Header.Data)}");
+            _logger.LogDebug($"{message.Header.Server}, {message.Header.MessageType}: {message.Header.Data}");
 
             foreach (var msg in message.Messages)
             {
-                builder.AppendLine($"{msg.Server}, {msg.Epoch}, {msg.MessageType}: {Convert.ToString(msg.Data)}");
-                _logger.LogDebug($"{msg.Server}, {msg.MessageType}: {Convert.ToString(msg.Data)}");
+                _logger.LogDebug($"{msg.Server}, {msg.MessageType}: {msg.Data}");
             }
 
             return Task.FromResult(true);
@@ -50,17 +45,14 @@ namespace FFXIVMarketSenseLib.Services
 
         public Task<bool> SendData(Message message)
         {
-            var builder = new StringBuilder();
-            builder.AppendLine($"{message.Epoch}, {message.MessageType}: {Convert.ToString(message.Data)}");
-            _logger.LogDebug($"{message.MessageType}: {Convert.ToString(message.Data)}");
+            _logger.LogDebug($"{message.MessageType}: {message.Data}");
 
             return Task.FromResult(true);
         }
 
         public Task SendMessageBundle(MessageBundle bundle)
         {
-            var debug = JsonConvert.SerializeObject(bundle);
-            _logger.LogDebug(debug);
+            _logger.LogDebug(JsonConvert.SerializeObject(bundle));
 
             // Task.FromResult(true) serves as an already-completed Task.
             return Task.FromResult(true);
