@@ -21,8 +21,8 @@ namespace NetworkTrafficAnalyzer.TCP
         private IDisposable processConnectionSubscription;
         private readonly object lockingObject = new object();
         /// <summary>
-        /// Fires once after 200 ms. It delays stopping the capture after the
-        /// last connection closes, so a quick reconnect can cancel the stop.
+        /// Fires once after 200 ms. It delays stopping the capture after the last connection closes,
+        /// so a quick reconnect can cancel the stop.
         /// </summary>
         private IObservable<long> stopDelayTimer = Observable.Timer(TimeSpan.FromMilliseconds(200));
         private ITcpPacketObservableProvider tcpObserverProvider;
